@@ -574,8 +574,8 @@ namespace Companion
 		OnLoad(EventArgs e)
 		{
 			// Keeps the host form hidden and out of the taskbar, so the app exists only as the
-			// tray icon.
-			this.Visible = false;
+			// tray icon. The form is made visible after Load, so it is hidden once that is done.
+			this.BeginInvoke(new MethodInvoker(() => this.Visible = false));
 			this.ShowInTaskbar = false;
 
 			base.OnLoad(e);
