@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using InTheHand.Net;
+using InTheHand.Net.Bluetooth;
+using InTheHand.Net.Sockets;
+using Xunit;
+
+namespace Companion.Tests
+{
+    public class TrayEZPairTests : IDisposable
+    {
+        /// <summary>
+        /// What the radio reports when a device comes in range.
+        /// </summary>
+        private class InRange : BluetoothWin32RadioInRangeEventArgs
+        {
+            public InRange(string address)
+            {
+                Device = new BluetoothDeviceInfo(new BluetoothAddress(address));
+                CurrentState = BluetoothRadioInRangeStates.InRange;
+            }
+        }
+
+        private static void DoPairDevice(EZPair ezPair, string address)
+        {
+            typeof(EZPair).GetMethod("DoPairDevice", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ezPair, new object[] { new InRange(address) });
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("BLUETOOTH_STANDIN", null);
+        }
+
+        [Fact]
+        public void WithoutRadioTheNoBluetoothStatusRetriesAndIsReplaced()
+        {
+            using (var tray = new TrayHarness())
+            {
+                var statuses = tray.Field<List<ControlStatus>>("statusList");
+                var first = statuses.Single();
+                Assert.Equal((int)ControlStatus.StatusId.statusIdNoBluetooth, first.Id);
+
+                tray.ClickMenu("Status...");
+                var status = tray.Dialog<FormStatus>();
+                tray.Post(() => TrayHarness.Descendants(status).OfType<Button>().First(button => button.Text == "Retry").PerformClick());
+                tray.WaitFor(() => statuses.Single() != first);
+
+                Assert.Equal("No Bluetooth radio was found. Turn Bluetooth on, then click Retry.", statuses.Single().Description);
+                Assert.Equal(new[] { "Retry" }, tray.OnUi(() => TrayHarness.Texts<Button>(status)));
+            }
+        }
+
+        [Fact]
+        public void PairingConfiguresCaptureAndTheArrivingScanner()
+        {
+            Environment.SetEnvironmentVariable("BLUETOOTH_STANDIN", "001122334455");
+            using (var keys = new BthEnumKeys().Add(BthEnumKeys.SocketService, "0011223344AA", "COM7").AddInbound(BthEnumKeys.ExistingPort))
+            using (var output = new ConsoleOutput())
+            using (var tray = new TrayHarness())
+            {
+                tray.Post(() => DoPairDevice(tray.Field<EZPair>("ezPair"), "0011223344AA"));
+                var progress = tray.Dialog<FormProgress>();
+                Assert.Equal("Connecting to the scanner...", tray.OnUi(() => TrayHarness.Text(progress, "labelMessage")));
+                Assert.Equal(@"\\.\" + BthEnumKeys.ExistingPort + @";\\.\COM7", tray.CaptureConfiguration);
+
+                tray.Append(TrayDeviceTests.ScannerOne);
+                tray.WaitFor(() => !progress.Visible);
+
+                Assert.Contains("Capture: profile config sent to Scanner One, host 001122334455", output.ToString());
+                Assert.Equal("Scanner One", tray.MenuTexts[0]);
+            }
+        }
+
+        [Fact]
+        public void RegistrySearchFindsTheInboundPortsAndPairsOnlyTheVendorsScanners()
+        {
+            using (var keys = new BthEnumKeys()
+                .Add(BthEnumKeys.SocketService, "0011223344AA", "COM7")
+                .Add(BthEnumKeys.OtherVendorService, "0011223344BB", "COM8")
+                .AddInbound(BthEnumKeys.ExistingPort)
+                .AddInbound("COM250"))
+            using (var ezPair = new EZPair())
+            {
+                Assert.Equal(new[] { BthEnumKeys.ExistingPort }, EZPair.SearchInboundComPorts());
+
+                var paired = new List<EZPair.DeviceArgs>();
+                ezPair.PairDevice += (sender, e) => paired.Add(e);
+                DoPairDevice(ezPair, "0011223344BB");
+                DoPairDevice(ezPair, "0011223344AA");
+
+                var device = paired.Single();
+                Assert.Equal("0011223344AA", device.BluetoothAddress);
+                Assert.Equal("COM7", device.ComPort);
+                Assert.Equal(new[] { BthEnumKeys.ExistingPort }, device.InboundComPorts);
+            }
+        }
+    }
+}
