@@ -27,6 +27,7 @@ namespace Companion.UserControls
             InitializeComponent();
             next.Click += OnWizardNext;
             back.Click += OnWizardBack;
+            Loaded += OnPageLoaded;
         }
         #endregion pageConstructor
 

@@ -73,15 +73,64 @@ namespace SocketMobile.Capture
             public long Result;
         }
 
+        public class DecodedDataArgs : EventArgs
+        {
+            public class Data
+            {
+                public string DataToUTF8String { get; internal set; }
+            }
+
+            public Data DecodedData;
+        }
+
+        public class DeviceDiscoveredArgs : EventArgs
+        {
+            /// <summary>
+            /// The discovered device, as the JSON text the service sends.
+            /// </summary>
+            public string Device;
+            public long Result;
+        }
+
+        public class DiscoveryEndedArgs : EventArgs
+        {
+            public long Result;
+        }
+
+        public class BatteryLevelArgs : EventArgs
+        {
+            public int MinLevel;
+            public int MaxLevel;
+            public int CurrentLevel;
+        }
+
+        public class DeviceOwnershipArgs : EventArgs
+        {
+        }
+
+        public class ListenerStartedArgs : EventArgs
+        {
+        }
+
         public SynchronizationContext ContextForEvents { get; set; }
 
         public event EventHandler<DeviceArgs> DeviceArrival;
         public event EventHandler<DeviceArgs> DeviceRemoval;
         public event EventHandler<ErrorEventArgs> Errors;
         public event EventHandler<TerminateArgs> Terminate;
+        public event EventHandler<DeviceArgs> DeviceManagerArrival;
+        public event EventHandler<DeviceArgs> DeviceManagerRemoval;
+        public event EventHandler<DecodedDataArgs> DecodedData;
+        public event EventHandler<DeviceDiscoveredArgs> DeviceDiscovered;
+        public event EventHandler<DiscoveryEndedArgs> DiscoveryEnded;
+#pragma warning disable 67 // the service here never changes the ownership of a device, nor reports its listener
+        public event EventHandler<DeviceOwnershipArgs> DeviceOwnershipChange;
+        public event EventHandler<ListenerStartedArgs> ListenerStarted;
+#pragma warning restore 67
 
         private CaptureService service;
         private readonly List<CaptureHelperDevice> devices = new List<CaptureHelperDevice>();
+        private CaptureHelperDevice deviceManager;
 
         /// <summary>
         /// The application ID, developer ID and key are not checked here.
@@ -115,9 +164,24 @@ namespace SocketMobile.Capture
             return Task.FromResult(new AsyncResult());
         }
 
+        /// <summary>
+        /// The version of this stand-in, and the date it was built.
+        /// </summary>
+        public Task<VersionResult> GetCaptureVersionAsync()
+        {
+            var assembly = typeof(CaptureHelper).Assembly;
+            string date = File.GetLastWriteTime(assembly.Location).ToString("yyyy-MM-dd");
+            return Task.FromResult(new VersionResult(service == null ? SktErrors.ESKT_INVALIDHANDLE : SktErrors.ESKT_NOERROR, assembly.GetName().Version.ToString(), date));
+        }
+
         public int GetNumberOfConnectedDevice()
         {
             return devices.Count;
+        }
+
+        public List<CaptureHelperDevice> GetDevicesList()
+        {
+            return new List<CaptureHelperDevice>(devices);
         }
 
         /// <summary>
@@ -140,10 +204,18 @@ namespace SocketMobile.Capture
         /// </summary>
         internal void Receive(JObject line)
         {
+            Raise(() => Dispatch(line));
+        }
+
+        /// <summary>
+        /// Runs raise on ContextForEvents when there is one.
+        /// </summary>
+        internal void Raise(Action raise)
+        {
             if (ContextForEvents != null)
-                ContextForEvents.Post(state => Dispatch(line), null);
+                ContextForEvents.Post(state => raise(), null);
             else
-                Dispatch(line);
+                raise();
         }
 
         private void Dispatch(JObject line)
@@ -152,7 +224,7 @@ namespace SocketMobile.Capture
             switch ((string)line["event"])
             {
                 case "arrival":
-                    device = new CaptureHelperDevice(line);
+                    device = new CaptureHelperDevice(this, line);
                     devices.Add(device);
                     DeviceArrival?.Invoke(this, new DeviceArgs { CaptureDevice = device });
                     break;
@@ -166,6 +238,27 @@ namespace SocketMobile.Capture
                 case "terminate":
                     Terminate?.Invoke(this, new TerminateArgs { Result = line.Value<long>("result") });
                     break;
+                case "data":
+                    DecodedData?.Invoke(this, new DecodedDataArgs { DecodedData = new DecodedDataArgs.Data { DataToUTF8String = (string)line["data"] } });
+                    break;
+                case "battery":
+                    device?.ReportBatteryLevel(line.Value<int>("battery"));
+                    break;
+                case "devicemanager":
+                    deviceManager = new CaptureHelperDevice(this, line);
+                    DeviceManagerArrival?.Invoke(this, new DeviceArgs { CaptureDevice = deviceManager });
+                    break;
+                case "devicemanagerremoval":
+                    if (deviceManager != null)
+                    {
+                        deviceManager.Removed();
+                        DeviceManagerRemoval?.Invoke(this, new DeviceArgs { CaptureDevice = deviceManager });
+                        deviceManager = null;
+                    }
+                    break;
+                case "discovered":
+                    DeviceDiscovered?.Invoke(this, new DeviceDiscoveredArgs { Device = (string)line["device"] });
+                    break;
                 default:
                     Console.Error.WriteLine("Capture stand-in: unknown event " + line.ToString(Formatting.None));
                     break;
@@ -174,7 +267,12 @@ namespace SocketMobile.Capture
 
         private CaptureHelperDevice FindDevice(string address)
         {
-            return devices.Find(device => string.Equals(device.Address, address, StringComparison.OrdinalIgnoreCase));
+            return devices.Find(device => string.Equals(device.BluetoothAddress, address, StringComparison.OrdinalIgnoreCase));
+        }
+
+        internal void EndDiscovery()
+        {
+            DiscoveryEnded?.Invoke(this, new DiscoveryEndedArgs());
         }
 
         internal void RemoveDevice(CaptureHelperDevice device)

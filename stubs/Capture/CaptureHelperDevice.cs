@@ -1,6 +1,6 @@
 // Stand-in for a device of the Capture client library (SocketMobile.Capture), made from the arrival
-// line of the Capture stand-in's events file (see CaptureHelper.cs). A device is open when it arrives;
-// a query on a closed or removed device fails with ESKT_INVALIDHANDLE.
+// (or device manager) line of the Capture stand-in's events file (see CaptureHelper.cs). A device is
+// open when it arrives; a query on a closed or removed device fails with ESKT_INVALIDHANDLE.
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -8,6 +8,11 @@ using Newtonsoft.Json.Linq;
 
 namespace SocketMobile.Capture
 {
+    public class FavoritesResult : CaptureHelper.AsyncResult
+    {
+        public string Favorites;
+    }
+
     public class CaptureHelperDevice
     {
         public class DeviceInfo
@@ -29,24 +34,45 @@ namespace SocketMobile.Capture
             public int CurrentLevel;
         }
 
+        public class FriendlyNameResult : CaptureHelper.AsyncResult
+        {
+            public string FriendlyName;
+        }
+
+        public class DeviceIdentifierResult : CaptureHelper.AsyncResult
+        {
+            public string Identifier;
+        }
+
+        private readonly CaptureHelper capture;
         private readonly DeviceInfo info;
         private readonly string firmware;
         private readonly string firmwareDate;
+        private readonly string identifier;
         private int battery;
+        private string favorites;
         private bool present = true;
         private bool open = true;
 
-        internal CaptureHelperDevice(JObject arrival)
+        internal CaptureHelperDevice(CaptureHelper capture, JObject arrival)
         {
-            Address = (string)arrival["address"] ?? "";
+            this.capture = capture;
+            BluetoothAddress = (string)arrival["address"] ?? "";
             info = new DeviceInfo { Name = (string)arrival["name"], Type = arrival.Value<int>("type") };
             DeviceTypeName = (string)arrival["typeName"];
             firmware = (string)arrival["firmware"];
             firmwareDate = (string)arrival["firmwareDate"];
+            identifier = (string)arrival["identifier"];
             battery = arrival.Value<int>("battery");
+            favorites = (string)arrival["favorites"] ?? "";
         }
 
-        internal string Address { get; private set; }
+        public event EventHandler<CaptureHelper.BatteryLevelArgs> DeviceBatteryLevel;
+
+        /// <summary>
+        /// The 12 hex digits of the events file.
+        /// </summary>
+        public string BluetoothAddress { get; private set; }
 
         public string DeviceTypeName { get; private set; }
 
@@ -64,6 +90,12 @@ namespace SocketMobile.Capture
         {
             present = false;
             open = false;
+        }
+
+        internal void ReportBatteryLevel(int level)
+        {
+            battery = level;
+            DeviceBatteryLevel?.Invoke(this, new CaptureHelper.BatteryLevelArgs { MaxLevel = 100, CurrentLevel = level });
         }
 
         public Task<long> OpenAsync()
@@ -101,8 +133,22 @@ namespace SocketMobile.Capture
         public Task<BluetoothAddressResult> GetBluetoothAddressAsync(string separator)
         {
             var result = new BluetoothAddressResult { Result = Status };
-            var pairs = Enumerable.Range(0, Address.Length / 2).Select(i => Address.Substring(i * 2, 2));
+            var pairs = Enumerable.Range(0, BluetoothAddress.Length / 2).Select(i => BluetoothAddress.Substring(i * 2, 2));
             result.BluetoothAddress = result.IsSuccessful() ? string.Join(separator, pairs) : "Error " + result.Result;
+            return Task.FromResult(result);
+        }
+
+        public Task<FriendlyNameResult> GetFriendlyNameAsync()
+        {
+            var result = new FriendlyNameResult { Result = Status };
+            result.FriendlyName = result.IsSuccessful() ? info.Name : null;
+            return Task.FromResult(result);
+        }
+
+        public Task<DeviceIdentifierResult> GetDeviceIdentifierAsync()
+        {
+            var result = new DeviceIdentifierResult { Result = Status };
+            result.Identifier = result.IsSuccessful() ? identifier : null;
             return Task.FromResult(result);
         }
 
@@ -111,6 +157,49 @@ namespace SocketMobile.Capture
             var result = new CaptureHelper.AsyncResult { Result = Status };
             if (result.IsSuccessful())
                 Console.WriteLine("Capture: profile config sent to " + info.Name + ", host " + hostBluetoothAddress);
+            return Task.FromResult(result);
+        }
+
+        /// <summary>
+        /// The device leaves: it is removed and DeviceRemoval is raised.
+        /// </summary>
+        public Task<CaptureHelper.AsyncResult> SetDisconnectAsync()
+        {
+            var result = new CaptureHelper.AsyncResult { Result = Status };
+            if (result.IsSuccessful())
+            {
+                Console.WriteLine("Capture: " + info.Name + " disconnected");
+                capture.RemoveDevice(this);
+            }
+            return Task.FromResult(result);
+        }
+
+        public Task<FavoritesResult> GetFavoritesAsync()
+        {
+            var result = new FavoritesResult { Result = Status };
+            result.Favorites = result.IsSuccessful() ? favorites : null;
+            return Task.FromResult(result);
+        }
+
+        public Task<CaptureHelper.AsyncResult> SetFavoritesAsync(string favorites)
+        {
+            var result = new CaptureHelper.AsyncResult { Result = Status };
+            if (result.IsSuccessful())
+            {
+                this.favorites = favorites;
+                Console.WriteLine("Capture: favorites of " + info.Name + " set to \"" + favorites + "\"");
+            }
+            return Task.FromResult(result);
+        }
+
+        /// <summary>
+        /// DiscoveryEnded is raised once milliseconds have passed.
+        /// </summary>
+        public Task<CaptureHelper.AsyncResult> StartDeviceDiscoveryAsync(int milliseconds)
+        {
+            var result = new CaptureHelper.AsyncResult { Result = Status };
+            if (result.IsSuccessful())
+                Task.Delay(milliseconds).ContinueWith(delay => capture.Raise(capture.EndDiscovery));
             return Task.FromResult(result);
         }
     }
