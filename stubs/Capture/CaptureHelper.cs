@@ -12,6 +12,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Stubs;
 
 namespace SocketMobile.Capture
 {
@@ -291,16 +292,15 @@ namespace SocketMobile.Capture
     {
         private static readonly Dictionary<string, CaptureService> services = new Dictionary<string, CaptureService>();
 
-        private readonly string path;
+        private readonly AppendedLines lines;
         private readonly List<CaptureHelper> clients = new List<CaptureHelper>();
-        private long position;
         private Timer timer;
 
         public string SerialPortConfiguration = "";
 
         private CaptureService(string path)
         {
-            this.path = path;
+            lines = new AppendedLines(path, 0);
         }
 
         /// <summary>
@@ -344,7 +344,7 @@ namespace SocketMobile.Capture
             {
                 if (timer == null)
                     return;
-                foreach (string text in ReadNewLines())
+                foreach (string text in lines.Read())
                 {
                     JObject line;
                     try
@@ -362,32 +362,6 @@ namespace SocketMobile.Capture
                 }
                 timer?.Change(250, Timeout.Infinite);
             }
-        }
-
-        /// <summary>
-        /// Only whole lines are read; a line still being written waits for its end of line.
-        /// </summary>
-        private IEnumerable<string> ReadNewLines()
-        {
-            var bytes = new byte[0];
-            try
-            {
-                using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                {
-                    stream.Seek(position, SeekOrigin.Begin);
-                    bytes = new byte[Math.Max(0, stream.Length - position)];
-                    Array.Resize(ref bytes, stream.Read(bytes, 0, bytes.Length));
-                }
-            }
-            catch (IOException)
-            {
-            }
-
-            int end = Array.LastIndexOf(bytes, (byte)'\n');
-            if (end < 0)
-                return new string[0];
-            position += end + 1;
-            return Encoding.UTF8.GetString(bytes, 0, end).Split('\n').Select(text => text.Trim()).Where(text => text.Length > 0);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -29,9 +30,16 @@ namespace Companion.Tests
             typeof(EZPair).GetMethod("DoPairDevice", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ezPair, new object[] { new InRange(address) });
         }
 
+        /// <summary>
+        /// The file the Bluetooth and user32.dll stand-ins read: devices in range, serial ports created.
+        /// </summary>
+        private readonly string devices = Path.Combine(Path.GetTempPath(), "companion-" + Guid.NewGuid() + ".devices");
+
         public void Dispose()
         {
             Environment.SetEnvironmentVariable("BLUETOOTH_STANDIN", null);
+            Environment.SetEnvironmentVariable("DEVICES_STANDIN", null);
+            File.Delete(devices);
         }
 
         [Fact]
@@ -57,12 +65,18 @@ namespace Companion.Tests
         public void PairingConfiguresCaptureAndTheArrivingScanner()
         {
             Environment.SetEnvironmentVariable("BLUETOOTH_STANDIN", "001122334455");
+            File.WriteAllText(devices, "");
+            Environment.SetEnvironmentVariable("DEVICES_STANDIN", devices);
             using (var keys = new BthEnumKeys().Add(BthEnumKeys.SocketService, "0011223344AA", "COM7").AddInbound(BthEnumKeys.ExistingPort))
             using (var output = new ConsoleOutput())
             using (var tray = new TrayHarness())
             {
-                tray.Post(() => DoPairDevice(tray.Field<EZPair>("ezPair"), "0011223344AA"));
-                var progress = tray.Dialog<FormProgress>();
+                File.AppendAllText(devices, "inrange 0011223344AA\n");
+                // The two stand-ins read on their own threads: the pairing waits for the second port
+                // created after the device came in range.
+                FormProgress progress = null;
+                tray.WaitFor(() => (progress = Application.OpenForms.OfType<FormProgress>().FirstOrDefault()) != null && progress.Visible,
+                    () => File.AppendAllText(devices, "port COM7\n"));
                 Assert.Equal("Connecting to the scanner...", tray.OnUi(() => TrayHarness.Text(progress, "labelMessage")));
                 Assert.Equal(@"\\.\" + BthEnumKeys.ExistingPort + @";\\.\COM7", tray.CaptureConfiguration);
 
