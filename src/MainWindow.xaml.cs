@@ -176,6 +176,7 @@ namespace Companion
         private void OnConnectedStateChanged(object sender, Capture.AppCaptureBinding.ConnectedStateChangeArgs e)
         {
             Connected = e.connected;
+            SetOtherPages();
             Utilities.Trace(string.Format("MainWindow - OnConnectedStateChanged - Connected state: {0}", Connected));
 
             // On the discovery pages, no event is send, so need to poll
@@ -323,17 +324,6 @@ namespace Companion
                 return;
             }
 
-            // Keeps the text before brace escaping, so the list shows what was scanned.
-            string decodedDataProcessed = decodedData;
-
-            // replace special sendkeys string so they send correctly
-            decodedData = ReplaceSendKeysSpecialCharacters(decodedData);
-            if (decodedData == String.Empty)
-            {
-                // no data to insert
-                return;
-            }
-
             string dataDisplay;
             string prefixBeforeConversion = string.Empty;
             string suffixBeforeConversion = string.Empty;
@@ -366,7 +356,7 @@ namespace Companion
 
                 // The list shows the prefix and suffix as typed, with their display tokens. The
                 // converted form is only what gets sent.
-                dataDisplay = prefixBeforeConversion + decodedDataProcessed + suffixBeforeConversion;
+                dataDisplay = prefixBeforeConversion + decodedData + suffixBeforeConversion;
                 string dataToSendAfterConversion = prefixAfterConversion + decodedData + suffixAfterConversion;
 
                 // The scan is not pasted while keyboard focus is inside the wedge page, such as
@@ -384,22 +374,6 @@ namespace Companion
 
                 ShowData(dataDisplay);
             }
-        }
-
-        private static string ReplaceSendKeysSpecialCharacters(string input)
-        {
-            try
-            {
-                // Wraps each of + ^ % ~ ( ) { } in braces, e.g. "A+B" becomes "A{+}B".
-                return Regex.Replace(input, "[+^%~()\\{\\}]", "{$0}"); 
-            }
-            catch (Exception e)
-            {
-                Utilities.Trace("ReplaceSendKeysSpecialCharacters - string replace error: " + e.Message);
-            }
-
-            // An empty result tells the caller there is nothing to insert.
-            return string.Empty;
         }
 
         private static string ReplaceNonPrintable(string input, string replacmentString)
