@@ -26,13 +26,13 @@ struct registration
     pthread_t reader;
 };
 
-static void send_arrival(Display *display, Window window)
+static void send_arrival(Display *display, Atom post_message, Window window)
 {
     XEvent event;
     memset(&event, 0, sizeof event);
     event.xclient.type = ClientMessage;
     event.xclient.window = window;
-    event.xclient.message_type = XInternAtom(display, "_SWF_PostMessageAtom", False);
+    event.xclient.message_type = post_message;
     event.xclient.format = 32;
     event.xclient.data.l[0] = window;
     event.xclient.data.l[1] = WM_DEVICECHANGE;
@@ -41,7 +41,7 @@ static void send_arrival(Display *display, Window window)
     XSendEvent(display, window, False, NoEventMask, &event);
 }
 
-static void broadcast_arrival(Display *display)
+static void broadcast_arrival(Display *display, Atom post_message)
 {
     Window root, parent, *outer, *inner;
     unsigned int outers, inners, i, j;
@@ -53,7 +53,7 @@ static void broadcast_arrival(Display *display)
         if (XQueryTree(display, outer[i], &root, &parent, &inner, &inners) == 0)
             continue;
         for (j = 0; j < inners; j++)
-            send_arrival(display, inner[j]);
+            send_arrival(display, post_message, inner[j]);
         if (inner != NULL)
             XFree(inner);
     }
@@ -67,6 +67,7 @@ static void *read_devices(void *argument)
 {
     struct registration *registration = argument;
     Display *display = XOpenDisplay(NULL);
+    Atom post_message = display != NULL ? XInternAtom(display, "_SWF_PostMessageAtom", False) : None;
     char *line = NULL;
     size_t size = 0;
     ssize_t length;
@@ -81,7 +82,7 @@ static void *read_devices(void *argument)
             {
                 registration->position += length;
                 if (display != NULL && strncmp(line, "port ", 5) == 0)
-                    broadcast_arrival(display);
+                    broadcast_arrival(display, post_message);
             }
             fclose(file);
         }
