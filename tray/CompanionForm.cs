@@ -151,7 +151,7 @@ namespace Companion
         }
 
         /// <summary>
-        /// Ends any pairing in progress, closes the progress dialog, and reapplies the
+        /// Ends any pairing in progress and its timeout, closes the progress dialog, and reapplies the
         /// configuration saved before pairing. If nothing was saved, the result is success (0)
         /// without calling Capture.
         /// </summary>
@@ -160,6 +160,7 @@ namespace Companion
             CaptureHelper.AsyncResult result = new CaptureHelper.AsyncResult { Result = 0 };
 
             // cancel any pairing again
+            timerResetToInitialConfig.Stop();
             pairingInProgress = false;
             pairingBluetoothAddress = "";
             UpdateStatus(null);
@@ -229,7 +230,7 @@ namespace Companion
             statusList.Remove((ControlStatus)sender);
             if (statusList.Count == 0)
             {
-                trayIcon.Icon = new System.Drawing.Icon(Resources.ic_connected, 32, 32);
+                trayIcon.Icon = new System.Drawing.Icon(capture.GetNumberOfConnectedDevice() == 0 ? Resources.ic_disconnected : Resources.ic_connected, 32, 32);
             }
 
             ezPair.Start(hardwareNotification.GetDeviceArrivals());
@@ -247,8 +248,8 @@ namespace Companion
             if (resultGetConfiguration.IsSuccessful() == true)
             {
                 // make sure all the inbound have a communication port
-                // Capture reports the configuration with only the com port number while scanners expects a fully qualified serial port
-                originalCaptureConfiguration = KeepTheValidComPort(resultGetConfiguration.Value.Split(';'));
+                // Capture reports the configuration as \\.\COMx: the ports are checked by their number only, then put back in that form
+                originalCaptureConfiguration = CaptureHelper.ReformatSerialPort(KeepTheValidComPort(MakeComPortNumberOnly(resultGetConfiguration.Value.Split(';'))));
 
                 // add the inbound com ports
                 originalCaptureConfiguration = CombineOriginalCaptureConfiguration(originalCaptureConfiguration, KeepTheValidComPort(e.InboundComPorts).Split(';'));
@@ -285,9 +286,9 @@ namespace Companion
             // teh incoming inboundPorts are only as COMx (from the driver), while teh Capture configuration is \\\\.\\COMx
             foreach (var port in inboundPorts)
             {
-                // Substring test: "COM1" is found inside "\\.\COM12", so COM1 would not be added
+                // A port is present when a configured port ends with it, so COM1 is still added
                 // when COM12 is already configured.
-                if (originalConfiguration.IndexOf(port) == -1)
+                if ((originalConfiguration + ";").IndexOf(port + ";") == -1)
                 {
                     // the inboundCom port is NOT in the existent configuration... add it
                     if (originalConfiguration.Length > 0)
@@ -312,8 +313,6 @@ namespace Companion
 
             if (pairingInProgress == true)
             {
-                timerResetToInitialConfig.Stop();
-
                 Console.WriteLine("Device Arrival");
 
                 // The name is read before the address query; it is not used elsewhere in this
@@ -324,9 +323,10 @@ namespace Companion
                 if (resultBdAddress.IsSuccessful() == true)
                 {
                     // A device with a different address may arrive during the pairing window; it
-                    // is left alone and the timer has already been stopped.
+                    // is left alone and the timeout still restores the configuration.
                     if (resultBdAddress.BluetoothAddress == pairingBluetoothAddress)
                     {
+                        timerResetToInitialConfig.Stop();
                         UpdateStatus(Resources.progressAboutToConfigureTheDevice);
 
                         string linkkey = ezPair.GetHostBluetoothAddress();
@@ -521,7 +521,8 @@ namespace Companion
             }
             else
             {
-                // create the timer for the COM Port configuration clean up
+                // create the timer for the COM Port configuration clean up, in place of the one of an earlier open
+                timerComPortCleanup?.Dispose();
                 timerComPortCleanup = new System.Windows.Forms.Timer();
                 timerComPortCleanup.Interval = 30000;
                 timerComPortCleanup.Tick += new System.EventHandler(this.timerComPortCleanup_Tick);

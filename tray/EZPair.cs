@@ -151,7 +151,7 @@ namespace Companion
                 // skip the first event that is generated when the hardware arrival event is subscribed to. We do this instead of using Skip when subscribing to the hardware device arrival
                 // because when using SKip then Take, only the first value gets through in the Rx stream. i tired starting the Rx without the Take but it would not work.
                 IObservable<HardwareNotification.DeviceArrivalArgs> hardwareEvents = hardwareComPortEvents.Skip(1).Take(1);
-                IDisposable eventSubscription = Disposable.Empty;
+                CompositeDisposable eventSubscription = new CompositeDisposable();
                 // The where clause only checks that the device is now in range. This check also
                 // requires that it was not in range before, so a device already in range does not
                 // start a new configuration.
@@ -162,8 +162,8 @@ namespace Companion
                         // Each edge waits for the hardware stream to skip one arrival and then
                         // deliver one more. The device is emitted only when that Take(1)
                         // completes, so if no second arrival comes, it is never passed on.
-                        eventSubscription = hardwareEvents.Subscribe(param => {},
-                                                          () => { observer.OnNext(value); }); // notify the observer that a device in range should be configured
+                        eventSubscription.Add(hardwareEvents.Subscribe(param => {},
+                                                          () => { observer.OnNext(value); })); // notify the observer that a device in range should be configured
                     }
                 });
 
@@ -171,8 +171,7 @@ namespace Companion
                 return Disposable.Create(() =>
                 {
                     subscription.Dispose();
-                    // Only the most recent hardware subscription is held here, since each edge
-                    // replaces it.
+                    // Every edge's hardware subscription is held here, so all of them end.
                     eventSubscription.Dispose();
                 });
             });
@@ -188,6 +187,7 @@ namespace Companion
             string ports = "";
             if (BthEnum != null)
                 ports = SearchRegistry(BthEnum, "000000000000");
+            BthEnum?.Dispose();
 
             // remove the invalid value
             ports = CompanionForm.KeepTheValidComPort(ports.Split(';'));
@@ -196,8 +196,8 @@ namespace Companion
 
         private static string SearchComPort(string deviceBluetoothAddress)
         {
-            RegistryKey BthEnum = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\BTHENUM");
-            return SearchRegistry(BthEnum, deviceBluetoothAddress);
+            using (RegistryKey BthEnum = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\BTHENUM"))
+                return SearchRegistry(BthEnum, deviceBluetoothAddress);
         }
 
         // SearchRegistry is looking for a device with a specific Bluetooth Address and a com port assigned
@@ -216,7 +216,9 @@ namespace Companion
                         try
                         {
                             // recurse the search
-                            string searchSubKey = SearchRegistry(BthEnum.OpenSubKey(keyName), deviceBluetoothAddress);
+                            string searchSubKey;
+                            using (RegistryKey subKey = BthEnum.OpenSubKey(keyName))
+                                searchSubKey = SearchRegistry(subKey, deviceBluetoothAddress);
                             if (searchSubKey.Length > 0)
                             {
                                 if (comPort.Length > 0)
@@ -269,8 +271,8 @@ namespace Companion
 
         private string RetrieveVendorId(string bluetoothAddress)
         {
-            RegistryKey BthEnum = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\BTHENUM");
-            return SearchVendorId(BthEnum, bluetoothAddress, "");
+            using (RegistryKey BthEnum = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\BTHENUM"))
+                return SearchVendorId(BthEnum, bluetoothAddress, "");
         }
 
         // SearchVendorId is looking for the vendor ID of a device with a specific Bluetooth Address
@@ -308,10 +310,10 @@ namespace Companion
                             else // the address does not match, look for it recursively
                             { 
                                 // recurse the search
-                                RegistryKey subKey = BthEnum.OpenSubKey(keyName);
                                 // The current key name becomes the parent for the next level, so
                                 // only the immediate parent of the address key is inspected.
-                                vendorId = SearchVendorId(subKey, bluetoothAddress, keyName);
+                                using (RegistryKey subKey = BthEnum.OpenSubKey(keyName))
+                                    vendorId = SearchVendorId(subKey, bluetoothAddress, keyName);
                                 if (vendorId.Length > 0)
                                     break;
                             }

@@ -50,6 +50,7 @@ namespace Companion
             // The returned handle is what UnregisterFromNotification releases; flags 0 makes the
             // recipient a window handle, so messages arrive through that window's procedure.
             notificationHandle = RegisterDeviceNotification(windowHandle, unmanagedBuffer, 0);
+            Marshal.FreeHGlobal(unmanagedBuffer);
         }
 
         public void UnregisterFromNotification()

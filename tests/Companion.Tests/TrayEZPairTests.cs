@@ -61,22 +61,37 @@ namespace Companion.Tests
             }
         }
 
-        [Fact]
-        public void PairingConfiguresCaptureAndTheArrivingScanner()
+        /// <summary>
+        /// Brings the scanner 0011223344AA in range and creates its serial port, as the driver does,
+        /// until the pairing shows its progress dialog.
+        /// </summary>
+        private FormProgress StartPairing(TrayHarness tray)
+        {
+            File.AppendAllText(devices, "inrange 0011223344AA\n");
+            // The two stand-ins read on their own threads: the pairing waits for the second port
+            // created after the device came in range.
+            FormProgress progress = null;
+            tray.WaitFor(() => (progress = Application.OpenForms.OfType<FormProgress>().FirstOrDefault()) != null && progress.Visible,
+                () => File.AppendAllText(devices, "port COM7\n"));
+            return progress;
+        }
+
+        private void WithRadio()
         {
             Environment.SetEnvironmentVariable("BLUETOOTH_STANDIN", "001122334455");
             File.WriteAllText(devices, "");
             Environment.SetEnvironmentVariable("DEVICES_STANDIN", devices);
+        }
+
+        [Fact]
+        public void PairingConfiguresCaptureAndTheArrivingScanner()
+        {
+            WithRadio();
             using (var keys = new BthEnumKeys().Add(BthEnumKeys.SocketService, "0011223344AA", "COM7").AddInbound(BthEnumKeys.ExistingPort))
             using (var output = new ConsoleOutput())
             using (var tray = new TrayHarness())
             {
-                File.AppendAllText(devices, "inrange 0011223344AA\n");
-                // The two stand-ins read on their own threads: the pairing waits for the second port
-                // created after the device came in range.
-                FormProgress progress = null;
-                tray.WaitFor(() => (progress = Application.OpenForms.OfType<FormProgress>().FirstOrDefault()) != null && progress.Visible,
-                    () => File.AppendAllText(devices, "port COM7\n"));
+                var progress = StartPairing(tray);
                 Assert.Equal("Connecting to the scanner...", tray.OnUi(() => TrayHarness.Text(progress, "labelMessage")));
                 Assert.Equal(@"\\.\" + BthEnumKeys.ExistingPort + @";\\.\COM7", tray.CaptureConfiguration);
 
@@ -85,6 +100,26 @@ namespace Companion.Tests
 
                 Assert.Contains("Capture: profile config sent to Scanner One, host 001122334455", output.ToString());
                 Assert.Equal("Scanner One", tray.MenuTexts[0]);
+            }
+        }
+
+        [Fact]
+        public void PairingKeepsTheConfiguredPortsAndAnotherScannerLeavesTheTimeoutToRestoreThem()
+        {
+            WithRadio();
+            using (var keys = new BthEnumKeys().Add(BthEnumKeys.SocketService, "0011223344AA", "COM7"))
+            using (var tray = new TrayHarness())
+            {
+                string configured = @"\\.\" + BthEnumKeys.ExistingPort;
+                tray.CaptureConfiguration = configured;
+                var progress = StartPairing(tray);
+                Assert.Equal(configured + @";\\.\COM7", tray.CaptureConfiguration);
+
+                tray.Append(TrayDeviceTests.ScannerOne.Replace("0011223344AA", "0011223344BB").Replace("Scanner One", "Scanner Two"));
+                tray.WaitFor(() => !progress.Visible);
+
+                Assert.Equal(configured, tray.CaptureConfiguration);
+                Assert.Equal("Scanner Two", tray.MenuTexts[0]);
             }
         }
 
