@@ -95,7 +95,7 @@ namespace Companion
             CheckRollover();
 
             StringBuilder sb = new StringBuilder();
-            sb.Append(message);
+            sb.Append(category + " " + message);
             _TraceWriter.WriteLine(sb.ToString());
         }
 

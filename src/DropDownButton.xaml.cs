@@ -66,8 +66,9 @@ namespace Companion
         {
             DropDownButton dropDownButton = (DropDownButton)d;
             ContextMenu ctxMenu = (ContextMenu)e.NewValue;
-            // NewValue is null when Menu is cleared, and this line then throws.
-            ctxMenu.DataContext = dropDownButton.DataContext;
+            // NewValue is null when Menu is cleared, and there is no menu to give it to.
+            if (ctxMenu != null)
+                ctxMenu.DataContext = dropDownButton.DataContext;
         }
 
         #endregion

@@ -396,14 +396,17 @@ namespace Companion
         private async Task SendData(string data)
         {
             bool isEndingWithCarriageReturn = false;
-            // Up to five attempts. Any exception repeats the whole sequence, including reading the
-            // clipboard again.
+            bool isPasted = false;
+            string clipboardPreviousValue = null;
+            // Up to five attempts. An exception repeats the sequence, except the clipboard read and
+            // the paste once they are done, so the data is pasted once and the user's text restored.
             for (int retry = CLIPBOARD_INTERACTION_INITIAL_RETRY; retry < CLIPBOARD_INTERACTION_MAX_RETRY; retry++)
             {
                 try {
                     // Only text is saved. If the clipboard held no text, it is cleared afterwards
                     // instead of restored.
-                    string clipboardPreviousValue = System.Windows.Forms.Clipboard.GetText();
+                    if (clipboardPreviousValue == null)
+                        clipboardPreviousValue = System.Windows.Forms.Clipboard.GetText();
 
                     // Only one trailing "\r\n" is removed and sent as an Enter key press. Line
                     // breaks inside the data are pasted as they are. For example, "123\r\n" pastes
@@ -415,11 +418,15 @@ namespace Companion
                         isEndingWithCarriageReturn = true;
                     }
 
-                    System.Windows.Forms.Clipboard.SetText(data, System.Windows.Forms.TextDataFormat.Text);
-                    System.Windows.Forms.SendKeys.SendWait(PASTE_COMMAND);
-                    if (isEndingWithCarriageReturn)
+                    if (!isPasted)
                     {
-                        System.Windows.Forms.SendKeys.SendWait(ENTER_COMMAND);
+                        System.Windows.Forms.Clipboard.SetText(data, System.Windows.Forms.TextDataFormat.Text);
+                        System.Windows.Forms.SendKeys.SendWait(PASTE_COMMAND);
+                        if (isEndingWithCarriageReturn)
+                        {
+                            System.Windows.Forms.SendKeys.SendWait(ENTER_COMMAND);
+                        }
+                        isPasted = true;
                     }
 
                     Utilities.Trace("MainWindow - SendData sent: " + data);

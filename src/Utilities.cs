@@ -73,9 +73,9 @@ namespace Companion
 
         public static bool IsComPortConfigurationDifferent(string originalConfiguration, string finalConfiguration)
         {
-            // The lists count as equal only when the lengths match and every final entry has a
-            // match in the original. Order and case are ignored, but duplicates can hide
-            // differences, so "A;A" against "A;B" counts as the same.
+            // The lists count as equal only when the lengths match, every final entry has a
+            // match in the original and both hold as many distinct entries. Order and case are
+            // ignored, so "A;A" against "A;B" counts as different.
             bool result = true;
 
             string[] originalComPorts = originalConfiguration.Split(new char[] { ';' });
@@ -96,7 +96,7 @@ namespace Companion
                     }
                 }
 
-                if (matchCount == finalComPort.Length)
+                if (matchCount == finalComPort.Length && finalComPort.Distinct(StringComparer.OrdinalIgnoreCase).Count() == originalComPorts.Distinct(StringComparer.OrdinalIgnoreCase).Count())
                     result = false;
             }
 
@@ -167,9 +167,9 @@ namespace Companion
         {
             foreach (string port in inboundPorts)
             {
-                // This is a substring check, so an inbound "COM1" is treated as present when
-                // "COM12" is already in the string.
-                if (!originalConfiguration.Contains(port))
+                // A port is present when a configured port ends with it, so an inbound "COM1" is
+                // still added when "COM12" is already in the string.
+                if (!(originalConfiguration + ";").Contains(port + ";"))
                 {
                     if (originalConfiguration != "")
                         originalConfiguration += ";";

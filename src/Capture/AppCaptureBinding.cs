@@ -839,6 +839,7 @@ namespace Companion.Capture
             {
                 // Matches device entries whose Bluetooth_UniqueID contains "000000000000".
                 strBluetoothEnum = SearchRegistry(BthEnumExists, "000000000000");
+                BthEnumExists.Dispose();
 
                 Utilities.Trace("SearchInboundComPorts - found: " + strBluetoothEnum);
                 ports = strBluetoothEnum.Split(';').Distinct().ToArray();
@@ -890,11 +891,12 @@ namespace Companion.Capture
                     {
                         try
                         {
-                            RegistryKey rgKey = BthEnum.OpenSubKey(valueNames[i]);
+                            string strTemp;
                             // OpenSubKey can return null, so the recursive call throws a
                             // NullReferenceException, which the SecurityException handler does not
                             // catch.
-                            string strTemp = SearchRegistry(rgKey, deviceBluetoothAddress);
+                            using (RegistryKey rgKey = BthEnum.OpenSubKey(valueNames[i]))
+                                strTemp = SearchRegistry(rgKey, deviceBluetoothAddress);
                             if (!string.IsNullOrEmpty(strTemp))
                             {
                                 if (!string.IsNullOrEmpty(strRet))

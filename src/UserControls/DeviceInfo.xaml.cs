@@ -66,7 +66,7 @@ namespace Companion.UserControls
         private bool pageLoaded;
         
         /// <summary>
-        /// One shared client carries the Basic auth header and timeout for every warranty request.
+        /// One shared client carries the Basic auth and JSON Accept headers and timeout for every warranty request.
         /// </summary>
         private static readonly HttpClientAuthenticated ClientAuth = new HttpClientAuthenticated();
         public class HttpClientAuthenticated : HttpClient
@@ -78,6 +78,7 @@ namespace Companion.UserControls
                 // encoded as '?'.
                 var authToken = Convert.ToBase64String(UTF8Encoding.ASCII.GetBytes(WarrantyRequestUsername + ":" + WarrantyRequestPassword));
                 DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", authToken);
+                DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             }
         }
 
@@ -149,7 +150,8 @@ namespace Companion.UserControls
                 var resultBattery = await device.GetBatteryLevelAsync();
                 BatteryLevel = resultBattery.Percentage;
                 // Later battery changes reported by the device update the field without another
-                // query.
+                // query. A handler from an earlier run is taken off first, so there is one.
+                device.DeviceBatteryLevel -= Capture_BatteryLevel;
                 device.DeviceBatteryLevel += Capture_BatteryLevel;
 
                 var resultFirmware = await device.GetFirmwareVersionAsync();
@@ -208,8 +210,6 @@ namespace Companion.UserControls
             var url = string.Format(WarrantyRequestUrl, bluetoothAddress);
             try
             {
-                ClientAuth.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-
                 // The continuation may run off the UI thread. This is harmless because this method
                 // touches no UI. The caller awaits on the UI context, so SerialNumber is assigned
                 // there.
@@ -265,13 +265,13 @@ namespace Companion.UserControls
             e.Handled = true;
         }
 
-        private void BtnDisconnect_Click(object sender, RoutedEventArgs e)
+        private async void BtnDisconnect_Click(object sender, RoutedEventArgs e)
         {
             // Nothing happens when no device is connected.
             if(Connected)
             {
-                Utilities.Trace($"DeviceInfo - Disconnect Device - {appModel.deviceInfo.device.GetDeviceIdentifierAsync()}");
-                appModel.deviceInfo.device.SetDisconnectAsync();
+                Utilities.Trace($"DeviceInfo - Disconnect Device - {(await appModel.deviceInfo.device.GetDeviceIdentifierAsync()).Identifier}");
+                await appModel.deviceInfo.device.SetDisconnectAsync();
             }
         }
     }

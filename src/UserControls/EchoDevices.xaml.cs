@@ -254,7 +254,7 @@ namespace Companion.UserControls
             else
             {
                 // Sync up favorite from Capture/DeviceManager
-                bool favoriteInfavoritesList = favoritesList.Any(l => l.Key == favoriteFromDeviceManager);
+                bool favoriteInfavoritesList = ComboBoxFavorite.Items.Cast<KeyValuePair<string, string>>().Any(l => l.Key == favoriteFromDeviceManager);
                 Utilities.Trace($"EchoDevices - LoadFromSettings - favoriteInfavoritesList - {favoriteInfavoritesList}");
                 // A UUID unknown to the saved list is shown as "Unknown" plus the reformatted id,
                 // so it can be selected. If the reformatted id is empty, nothing is added and the

@@ -120,5 +120,12 @@ namespace Companion.Tests
                 Assert.StartsWith("opened ", next());
             });
         }
+
+        [Fact]
+        public void CombiningTheConfigurationAddsEachMissingInboundPortOnce()
+        {
+            var combine = typeof(AppCaptureBinding).Assembly.GetType("Companion.Utilities").GetMethod("CombineOriginalCaptureConfiguration");
+            Assert.Equal(@"\\.\COM12;\\.\COM1", combine.Invoke(null, new object[] { @"\\.\COM12", new[] { "COM1", "COM12", "" } }));
+        }
     }
 }
