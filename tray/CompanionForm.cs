@@ -413,8 +413,6 @@ namespace Companion
             {
                 Console.WriteLine("Device Removal");
 
-                timerResetToInitialConfig.Stop();
-
                 await RestoreCaptureConfigurationAsync();
             }
         }
