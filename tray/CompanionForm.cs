@@ -329,9 +329,9 @@ namespace Companion
                         timerResetToInitialConfig.Stop();
                         UpdateStatus(Resources.progressAboutToConfigureTheDevice);
 
-                        string linkkey = ezPair.GetHostBluetoothAddress();
+                        string hostBluetoothAddress = ezPair.GetHostBluetoothAddress();
 
-                        CaptureHelper.AsyncResult resultConfigureScanner = await ConfigureScannerAsync(e.CaptureDevice, linkkey);
+                        CaptureHelper.AsyncResult resultConfigureScanner = await ConfigureScannerAsync(e.CaptureDevice, hostBluetoothAddress);
                         if (resultConfigureScanner.IsSuccessful() == true)
                         {
                             // The await may have let DeviceRemoval or the restore end the pairing,
@@ -355,8 +355,8 @@ namespace Companion
                     // continue
                     // also this device is by definition the closest so it is not a good idea to restore its configuration
                     // the configuration will timeout and will revert to the original one when the next device is paired
-                    string linkkey = ezPair.GetHostBluetoothAddress();
-                    CaptureHelper.AsyncResult resultConfigureScanner = await ConfigureScannerAsync(e.CaptureDevice, linkkey);
+                    string hostBluetoothAddress = ezPair.GetHostBluetoothAddress();
+                    CaptureHelper.AsyncResult resultConfigureScanner = await ConfigureScannerAsync(e.CaptureDevice, hostBluetoothAddress);
                     if (resultConfigureScanner.IsSuccessful() == true)
                     {
                         UpdateStatus(Resources.progressAboutToConfigureTheDevice);
@@ -435,10 +435,10 @@ namespace Companion
 			case -92:
                 status.Description = Resources.statusCaptureErrorCompanionHasExpired;
 				break;
-			// -47 is treated as "nothing to listen on". When the configured ports share nothing
+			// Nothing to listen on: when the configured ports share nothing
 			// with the inbound Bluetooth ports, Capture is silently reconfigured to the inbound
 			// ports; otherwise an error with retry and configure buttons is reported.
-			case -47:
+			case SktErrors.ESKT_NOTHINGTOLISTEN:
                 // Stays true when the configuration cannot be read or no inbound port exists, so
                 // the error is still reported in those cases.
                 bool reportAnError = true;
@@ -539,14 +539,14 @@ namespace Companion
             timerComPortCleanup.Stop();
 
             // check if the original com port configuration is similar to the exiting inbound ports
-            CaptureHelper.StringResult resultgGet = await capture.GetSerialPortConfigurationAsync();
-            if (resultgGet.IsSuccessful() == true)
+            CaptureHelper.StringResult resultGetConfiguration = await capture.GetSerialPortConfigurationAsync();
+            if (resultGetConfiguration.IsSuccessful() == true)
             {
                 // Capture reports \\.\COMx; stripping ':', '.' and '\' gives COMx so it can be
                 // matched against GetPortNames.
-                var comPorts = KeepTheValidComPort(MakeComPortNumberOnly(resultgGet.Value.Split(';')));
+                var comPorts = KeepTheValidComPort(MakeComPortNumberOnly(resultGetConfiguration.Value.Split(';')));
                 String newConfiguration = CaptureHelper.ReformatSerialPort(comPorts);
-                var isConfigurationDifferent = IsComPortConfigurationDifferent(resultgGet.Value, newConfiguration);
+                var isConfigurationDifferent = IsComPortConfigurationDifferent(resultGetConfiguration.Value, newConfiguration);
 
                 if (isConfigurationDifferent == true)
                 {
@@ -838,8 +838,6 @@ namespace Companion
 
                     foreach (char c in ComPort)
                     {
-                        string chart = c.ToString();
-
                         if (c == ':' || c == '.' || c == '\\')
                         {
                             // remove the colon from the port name
@@ -847,7 +845,7 @@ namespace Companion
                         }
                         else
                         {
-                            portExtracted += chart;
+                            portExtracted += c;
                         }
                     }
 

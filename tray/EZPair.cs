@@ -51,7 +51,7 @@ namespace Companion
         {
             try
             {
-                /// Create the observable to watch for change of states in bluetooth devices
+                // Create the observable to watch for change of states in bluetooth devices
                 IObservable<BluetoothWin32RadioInRangeEventArgs> devicesInRange = BluetoothWin32EventsRx.WatchDevicesInRange(new BluetoothWin32Events());
 
                 // in order to configure a device, we want to find the first time the device goes from no range to in range; and have enough time to detect the hardware arrival event

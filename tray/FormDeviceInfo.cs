@@ -16,7 +16,7 @@ namespace Companion
         /// <summary>
         /// Shared by every instance, so only one dialog at a time shows device information.
         /// </summary>
-        private static bool alreadDisplayed = false;
+        private static bool alreadyDisplayed = false;
         /// <summary>
         /// Marks the instance that set the shared flag, so only that one clears it on close.
         /// </summary>
@@ -35,9 +35,9 @@ namespace Companion
         protected async override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
-            if (!alreadDisplayed)
+            if (!alreadyDisplayed)
             {
-                alreadDisplayed = true;
+                alreadyDisplayed = true;
                 displayed = true;
                 // display the device information
                 this.labelDeviceName.Text = this.CaptureDevice.GetDeviceInfo().Name;
@@ -69,7 +69,7 @@ namespace Companion
                         this.progressBarDeviceBattery.Value = retBattery.CurrentLevel;
                     }
 
-                    var retClose = await this.CaptureDevice.CloseAsync();
+                    await this.CaptureDevice.CloseAsync();
                 }
             }
             else
@@ -85,7 +85,7 @@ namespace Companion
             base.OnFormClosed(e);
             if (this.displayed)
             {
-                alreadDisplayed = false;
+                alreadyDisplayed = false;
                 this.displayed = false;
             }
         }
