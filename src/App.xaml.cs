@@ -17,12 +17,12 @@ namespace Companion
     {
         protected override void OnStartup(StartupEventArgs e)
         {
-            bool mutex;
+            bool createdNew;
             // The mutex is created already owned and kept in a static field, so it stays held for
             // the whole process. A second copy sees the name taken and shuts down before any
             // logging, tray icon or window is set up.
-            _mutex = new Mutex(true, "FabrikamCompanionMutex", out mutex);
-            if (!mutex)
+            _mutex = new Mutex(true, "FabrikamCompanionMutex", out createdNew);
+            if (!createdNew)
             {
                 Utilities.Trace("OnStartup - app is already running, exiting this instance");
                 Application.Current.Shutdown();
@@ -346,7 +346,7 @@ namespace Companion
                         // Any stored number other than 1 disables the wedge. A value Convert
                         // cannot turn into a UInt32 throws before the delete, so it is not
                         // removed.
-                        bool wedgeEnabled = (Convert.ToUInt32(o) == 1) ? true : false;
+                        bool wedgeEnabled = Convert.ToUInt32(o) == 1;
                         EnableWedgeSetting(wedgeEnabled);
                         // Deleting makes the flag one-shot; later starts keep the saved setting.
                         key.DeleteValue("WedgeEnabled");
@@ -418,9 +418,9 @@ namespace Companion
                             JObject o = (JObject)JToken.ReadFrom(reader);
                             // A missing key gives false for WedgeEnabled and null for the prefix
                             // and suffix.
-                            wedge = (bool)o.Value<bool>("WedgeEnabled");
-                            prefix = (string)o.Value<string>("WedgePrefixData");
-                            suffix = (string)o.Value<string>("WedgeSuffixData");
+                            wedge = o.Value<bool>("WedgeEnabled");
+                            prefix = o.Value<string>("WedgePrefixData");
+                            suffix = o.Value<string>("WedgeSuffixData");
                         }
                     }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Text;
 using System.Diagnostics;
 using System.IO;
 
@@ -79,9 +78,7 @@ namespace Companion
         {
             CheckRollover();
 
-            StringBuilder sb = new StringBuilder();
-            sb.Append(message);
-            _TraceWriter.WriteLine(sb.ToString());
+            _TraceWriter.WriteLine(message);
         }
 
         /// <summary>
@@ -94,9 +91,7 @@ namespace Companion
         {
             CheckRollover();
 
-            StringBuilder sb = new StringBuilder();
-            sb.Append(category + " " + message);
-            _TraceWriter.WriteLine(sb.ToString());
+            _TraceWriter.WriteLine(category + " " + message);
         }
 
         //filename format: prefix-date

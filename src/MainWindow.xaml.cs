@@ -138,7 +138,7 @@ namespace Companion
         {
             // Acts only while not connected and a last device is known. It then marks this window
             // and the capture binding connected and pushes that state to the pages.
-            CaptureHelperDevice captureHelperDevice = Capture.AppCaptureBinding.GetLastConnectedDevice(); ;
+            CaptureHelperDevice captureHelperDevice = Capture.AppCaptureBinding.GetLastConnectedDevice();
             if ((captureHelperDevice != null) && (!Connected))
             {
                 CaptureHelper.DeviceArgs eventArgs = new CaptureHelper.DeviceArgs();
@@ -376,14 +376,14 @@ namespace Companion
             }
         }
 
-        private static string ReplaceNonPrintable(string input, string replacmentString)
+        private static string ReplaceNonPrintable(string input, string replacementString)
         {
             try
             {
                 // Each run of control characters becomes one replacement, e.g. "12\r\n34" becomes
                 // "12 34". A scan made only of control characters becomes a single space, not
                 // empty.
-                return Regex.Replace(input, @"[\x00-\x1F]+", replacmentString);
+                return Regex.Replace(input, @"[\x00-\x1F]+", replacementString);
             }
             catch (Exception e)
             {

@@ -79,16 +79,16 @@ namespace Companion
             bool result = true;
 
             string[] originalComPorts = originalConfiguration.Split(new char[] { ';' });
-            string[] finalComPort = finalConfiguration.Split(new char[] { ';' });
+            string[] finalComPorts = finalConfiguration.Split(new char[] { ';' });
 
             int matchCount = 0;
-            if (finalComPort.Length == originalComPorts.Length)
+            if (finalComPorts.Length == originalComPorts.Length)
             {
-                foreach (string ports in finalComPort)
+                foreach (string port in finalComPorts)
                 {
                     foreach (string comport in originalComPorts)
                     {
-                        if (ports.Equals(comport, StringComparison.OrdinalIgnoreCase))
+                        if (port.Equals(comport, StringComparison.OrdinalIgnoreCase))
                         {
                             matchCount++;
                             break;
@@ -96,7 +96,7 @@ namespace Companion
                     }
                 }
 
-                if (matchCount == finalComPort.Length && finalComPort.Distinct(StringComparer.OrdinalIgnoreCase).Count() == originalComPorts.Distinct(StringComparer.OrdinalIgnoreCase).Count())
+                if (matchCount == finalComPorts.Length && finalComPorts.Distinct(StringComparer.OrdinalIgnoreCase).Count() == originalComPorts.Distinct(StringComparer.OrdinalIgnoreCase).Count())
                     result = false;
             }
 
@@ -123,8 +123,7 @@ namespace Companion
                 foreach (string comport in ComPorts)
                 {
                     //removes special characters and only keep numbers and letters.
-                    string port = System.Text.RegularExpressions.Regex.Replace(comport, "[^A-Za-z0-9 ]", string.Empty);
-                    comPorts[index++] = port;
+                    comPorts[index++] = System.Text.RegularExpressions.Regex.Replace(comport, "[^A-Za-z0-9 ]", string.Empty);
                 }
             }
 

@@ -9,7 +9,6 @@ using Microsoft.Win32;
 using Windows.Devices.Enumeration;
 using System.Timers;
 using SocketMobile.Capture;
-using WDevicesE = global::Windows.Devices.Enumeration;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using System.Windows;
@@ -83,7 +82,7 @@ namespace Companion.Capture
         {
             Utilities.Trace("AppCaptureBinding - StartWatcher");
             var selectorInfo = DeviceWatcherHelper.BluetoothPairedAndUnpaired;
-            deviceWatcher = WDevicesE.DeviceInformation.CreateWatcher(selectorInfo.Selector, null, selectorInfo.Kind);
+            deviceWatcher = DeviceInformation.CreateWatcher(selectorInfo.Selector, null, selectorInfo.Kind);
             deviceWatcherHelper.StartWatcher(deviceWatcher);
         }
 
@@ -234,11 +233,6 @@ namespace Companion.Capture
         private void InitCapture()
         {
             Trace("InitCapture");
-            if (capture != null)
-            {
-                capture = null;
-            }
-
             // SynchronizationContext.Current is null off a UI thread, so when CaptureTerminate
             // runs on another thread the rebuilt helper has no context for its events.
             capture = new CaptureHelper
@@ -748,19 +742,16 @@ namespace Companion.Capture
 
         private uint AddPort(string portName, string portTag)
         {
-            string deviceName = portTag;
             Trace($"AddPort - adding port {portName} with tag {portTag}");
 
-            var p1 = GetPortString();
-            Trace("AddPort - BEFORE ports: " + p1);
+            Trace("AddPort - BEFORE ports: " + GetPortString());
 
             // btAddress 0 means the service is not limited to a single remote device.
-            uint result = CreateComPort(true, 0, portName, deviceName);
+            uint result = CreateComPort(true, 0, portName, portTag);
 
             if (result == ERROR_NONE)
             {
-                var p2 = GetPortString();
-                Trace("AddPort - AFTER ports: " + p2);
+                Trace("AddPort - AFTER ports: " + GetPortString());
                 // Read only to log whether the new port shows up; the result does not change what
                 // is returned.
                 string[] ports = SerialPort.GetPortNames();
@@ -773,9 +764,8 @@ namespace Companion.Capture
 
         private bool PortExists(string[] ports, string portName)
         {
-            var valueFound = PortsFound(ports) && Array.Exists<string>(ports, element => element != null &&
-                                                                               element.Equals(portName));
-            return valueFound;
+            return PortsFound(ports) && Array.Exists<string>(ports, element => element != null &&
+                                                                         element.Equals(portName));
         }
 
         private string GetPortString()
@@ -801,8 +791,7 @@ namespace Companion.Capture
         {
             Trace($"ConfigureCapturePort - setting config to: {newPort}");
             Analytics.TrackEvent($"Capture - configuring port: {newPort}");
-            CaptureHelper.AsyncResult result = await capture.SetSerialPortConfigurationAsync(newPort);
-            return result;
+            return await capture.SetSerialPortConfigurationAsync(newPort);
         }
 
         private async Task<string> GetCapturePorts()
@@ -819,8 +808,7 @@ namespace Companion.Capture
 
         public void SetState(string state)
         {
-            var msg = $"SetState -- " + state;
-            Trace(msg);
+            Trace("SetState -- " + state);
         }
 
         /// <summary>
@@ -879,15 +867,15 @@ namespace Companion.Capture
         private static string SearchRegistry(RegistryKey BthEnum, string deviceBluetoothAddress)
         {
             string strRet = "";
-            string[] valueNames = BthEnum.GetSubKeyNames();
+            string[] keyNames = BthEnum.GetSubKeyNames();
             int fields = 0; // count the field we need to test
 
-            if (valueNames.Length != 0)
+            if (keyNames.Length != 0)
             {
-                for (int i = 0; i < valueNames.Length; i++)
+                for (int i = 0; i < keyNames.Length; i++)
                 {
                     // not the registry key values
-                    if (valueNames[i].IndexOf("Properties", StringComparison.OrdinalIgnoreCase) == -1)
+                    if (keyNames[i].IndexOf("Properties", StringComparison.OrdinalIgnoreCase) == -1)
                     {
                         try
                         {
@@ -895,7 +883,7 @@ namespace Companion.Capture
                             // OpenSubKey can return null, so the recursive call throws a
                             // NullReferenceException, which the SecurityException handler does not
                             // catch.
-                            using (RegistryKey rgKey = BthEnum.OpenSubKey(valueNames[i]))
+                            using (RegistryKey rgKey = BthEnum.OpenSubKey(keyNames[i]))
                                 strTemp = SearchRegistry(rgKey, deviceBluetoothAddress);
                             if (!string.IsNullOrEmpty(strTemp))
                             {
@@ -915,20 +903,20 @@ namespace Companion.Capture
             }
             else
             {
-                string[] keys = BthEnum.GetValueNames();
-                for (int i = 0; i < keys.Length; i++)
+                string[] valueNames = BthEnum.GetValueNames();
+                for (int i = 0; i < valueNames.Length; i++)
                 {
-                    if (keys[i] == "Bluetooth_UniqueID")
+                    if (valueNames[i] == "Bluetooth_UniqueID")
                     {
                         // The cast throws if Bluetooth_UniqueID is not a string value.
-                        if (((string)BthEnum.GetValue(keys[i])).IndexOf(deviceBluetoothAddress) != -1)
+                        if (((string)BthEnum.GetValue(valueNames[i])).IndexOf(deviceBluetoothAddress) != -1)
                         {
                             fields++;
                         }
                     }
-                    else if (keys[i] == "PortName")
+                    else if (valueNames[i] == "PortName")
                     {
-                        strRet = (string)BthEnum.GetValue(keys[i]);
+                        strRet = (string)BthEnum.GetValue(valueNames[i]);
                         fields++;
                     }
 

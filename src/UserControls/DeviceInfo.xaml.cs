@@ -12,7 +12,6 @@ using Companion.Capture;
 using Companion.Models;
 using Companion.Properties;
 using Microsoft.AppCenter.Analytics;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SocketMobile.Capture;
 
@@ -73,7 +72,7 @@ namespace Companion.UserControls
         {
             public HttpClientAuthenticated()
             {
-                Timeout = TimeSpan.FromSeconds(20);
+                Timeout = TimeSpan.FromSeconds(WarrantyApiTimeoutSeconds);
                 // Basic auth sends base64 of "username:password". Characters outside ASCII are
                 // encoded as '?'.
                 var authToken = Convert.ToBase64String(UTF8Encoding.ASCII.GetBytes(WarrantyRequestUsername + ":" + WarrantyRequestPassword));
@@ -158,29 +157,23 @@ namespace Companion.UserControls
                 FirmwareVersion = resultFirmware.ToStringVersion();
 
                 var resultBt = await device.GetBluetoothAddressAsync(":");
-                var bluetoothAddress = resultBt.BluetoothAddress;
-                BlueToothAddress = bluetoothAddress;
+                BlueToothAddress = resultBt.BluetoothAddress;
                 // The address is read with ":" separators, which are removed before the lookup.
                 // For example, "00:11:22:33:44:55" is sent as "001122334455".
-                var serialNumber = await GetDeviceAsync(RemoveColons(resultBt.BluetoothAddress));
-                SerialNumber = serialNumber;
+                SerialNumber = await GetDeviceAsync(RemoveColons(resultBt.BluetoothAddress));
             }
         }
 
         private void Capture_BatteryLevel(object sender, CaptureHelper.BatteryLevelArgs e)
         {
-            var level = e.MinLevel;
-            var singleStep= e.MaxLevel;
-            var batteryLevel = e.CurrentLevel;
-
             // When both bounds are zero, CurrentLevel is taken as a ready-made percentage.
-            // Otherwise it is converted using the min level and step size.
-            if(level == 0 && singleStep == 0)
+            // Otherwise it is converted using the min and max levels.
+            if(e.MinLevel == 0 && e.MaxLevel == 0)
             {
                 BatteryLevel = e.CurrentLevel.ToString() + "%";
                 return;
             }
-            BatteryLevel = CaptureHelper.ConvertBatteryLevelInPercentage(level, singleStep, batteryLevel);
+            BatteryLevel = CaptureHelper.ConvertBatteryLevelInPercentage(e.MinLevel, e.MaxLevel, e.CurrentLevel);
         }
 
         private string RemoveColons(string address)
@@ -220,7 +213,6 @@ namespace Companion.UserControls
                         try
                         {
                             var responseBodyAsText = await response.Content.ReadAsStringAsync();
-                            var jsonResult = JsonConvert.DeserializeObject(responseBodyAsText);
                             // The body must contain a "Product" object. If it is missing, the
                             // indexer throws and the catch below leaves "unknown".
                             var product = ((JObject)JObject.Parse(responseBodyAsText)["Product"]);
@@ -246,8 +238,7 @@ namespace Companion.UserControls
             catch (Exception e)
             {
                 // Timeouts from the client's 20 s limit and cancellation also end here.
-                var log = "GetDeviceAsync - request failed, no network: " + e.Message;
-                Utilities.Trace(log);
+                Utilities.Trace("GetDeviceAsync - request failed, no network: " + e.Message);
             }
 
             return serialNumber;
